@@ -18,7 +18,6 @@ using com.telnenix.api.orders;
 using com.telnenix.api.symbol;
 using com.telnenix.fa.data;
 using com.telnenix.fa.@event;
-using java.text;
 using java.util;
 
 namespace TelnenixAPIWrapper
