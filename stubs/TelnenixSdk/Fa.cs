@@ -87,7 +87,7 @@ namespace com.telnenix.fa.data
             stream = client.GetStream();
             SymbolService = new SDKSymbolService(this);
             // The server announces its extended fields first: "FIELDS|id|id…".
-            string[] announcement = ReadFrame().Split('|');
+            string[] announcement = ReadFrame().Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 1; i < announcement.Length; i++)
             {
                 ExtendedFieldIds.Add(int.Parse(announcement[i]));
