@@ -11,6 +11,7 @@ namespace TelnenixFeed
 {
     public class FeedServer : IDisposable
     {
+        #region Class Variables ***
         private const string SymbolField = "3841";
         private readonly TcpListener listener;
         private readonly HashSet<int> extendedFields;
@@ -22,6 +23,7 @@ namespace TelnenixFeed
         /// Client, then its symbols, each with the extended field IDs it asked for; guards all state.
         /// </summary>
         private readonly Dictionary<TcpClient, Dictionary<string, HashSet<int>>> clients = new Dictionary<TcpClient, Dictionary<string, HashSet<int>>>();
+        #endregion
 
         public FeedServer(int port, IEnumerable<int> extendedFields)
         {
@@ -31,6 +33,7 @@ namespace TelnenixFeed
             new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
+        #region Public Methods ***
         /// <summary>
         /// One command: "SYM id:value|id:value…" sets those fields and sends the record to the
         /// symbol's subscribers; "KICKOFF" disconnects every client.
@@ -105,7 +108,9 @@ namespace TelnenixFeed
                 clients.Clear();
             }
         }
+        #endregion
 
+        #region Connection Methods ***
         private void AcceptLoop()
         {
             try
@@ -226,6 +231,7 @@ namespace TelnenixFeed
                 // A client that has gone is dropped by its reader.
             }
         }
+        #endregion
     }
 
     static class Program

@@ -146,18 +146,21 @@ namespace com.telnenix.api.symbol
 
     public class SDKSymbolService
     {
+        #region Class Variables ***
         private readonly DataServerConnection connection;
         /// <summary>
         /// Symbol, then its listeners, each with whether it has had its subscription's first record.
         /// </summary>
         private readonly Dictionary<string, Dictionary<SymbolRecordListener, bool>> subscriptions
             = new Dictionary<string, Dictionary<SymbolRecordListener, bool>>();
+        #endregion
 
         internal SDKSymbolService(DataServerConnection connection)
         {
             this.connection = connection;
         }
 
+        #region Subscription Methods ***
         public void subscribeSymbol(SymbologyInfo symbol, SymbolRecordListener listener)
         {
             subscribeSymbol(symbol, listener, new ArrayList());
@@ -220,6 +223,7 @@ namespace com.telnenix.api.symbol
                 subscriptions.Clear();
             }
         }
+        #endregion
 
         /// <summary>
         /// Hands a record to its symbol's listeners: event type 1 (symbol complete) for a

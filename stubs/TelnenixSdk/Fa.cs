@@ -74,12 +74,14 @@ namespace com.telnenix.fa.data
     /// </summary>
     public class DataServerConnection
     {
+        #region Class Variables ***
         private const string KickOffFrame = "TELNENIX_DISCONNECTED";
         private readonly TcpClient client;
         private readonly NetworkStream stream;
         private readonly List<@event.KickOffListener> kickOffListeners = new List<@event.KickOffListener>();
         internal readonly List<int> ExtendedFieldIds = new List<int>();
         internal readonly SDKSymbolService SymbolService;
+        #endregion
 
         internal DataServerConnection(TcpClient client)
         {
@@ -95,6 +97,7 @@ namespace com.telnenix.fa.data
             new Thread(ReadLoop) { IsBackground = true }.Start();
         }
 
+        #region Connection Methods ***
         public void addKickOffListener(@event.KickOffListener listener)
         {
             lock (kickOffListeners)
@@ -166,6 +169,7 @@ namespace com.telnenix.fa.data
                 // The connection was closed by cleanup.
             }
         }
+        #endregion
     }
 }
 
