@@ -69,7 +69,7 @@ namespace TelnenixFeed
                         fields[id] = entry.Substring(colon + 1);
                     }
                 }
-                foreach (var client in clients.Where(c => c.Value.ContainsKey(parts[0])).ToList())
+                foreach (var client in clients.Where(c => c.Value.ContainsKey(parts[0])))
                 {
                     SendRecord(client.Key, parts[0]);
                 }
