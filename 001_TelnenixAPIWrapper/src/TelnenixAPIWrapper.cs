@@ -110,6 +110,7 @@ namespace TelnenixAPIWrapper
 
         /// <summary>
         /// Used as a set: one entry per symbol however many updates arrive between timer ticks.
+        /// Locked on itself, as the socket or SDK thread writes it while the timer thread drains it.
         /// </summary>
         private Dictionary<string, string> updatedSymbols = new Dictionary<string, string>();
 
@@ -444,7 +445,10 @@ namespace TelnenixAPIWrapper
                 subscribedSymbols[symbolInfo.Symbol] = symbolInfo;
 
                 // Also step it up in our list to periodically announce updates to the symbol to the app
-                updatedSymbols[symbolInfo.Symbol] = symbolInfo.Symbol;
+                lock (updatedSymbols)
+                {
+                    updatedSymbols[symbolInfo.Symbol] = symbolInfo.Symbol;
+                }
             }
 
         }
@@ -483,7 +487,10 @@ namespace TelnenixAPIWrapper
                         SymbolInfo symInfo = new SymbolInfo(symbol, sAttribs);
                         subscribedSymbols[symInfo.Symbol] = symInfo;
 
-                        updatedSymbols[symInfo.Symbol] = symInfo.Symbol;
+                        lock (updatedSymbols)
+                        {
+                            updatedSymbols[symInfo.Symbol] = symInfo.Symbol;
+                        }
                     }
                 }
             }
@@ -544,8 +551,12 @@ namespace TelnenixAPIWrapper
             {
                 // The keys are copied before clearing so handlers run on a snapshot; updates that
                 // arrive during the callbacks are collected for the next tick, every 2000 ms.
-                List<string> uList = new List<string>(updatedSymbols.Keys);
-                updatedSymbols.Clear();
+                List<string> uList;
+                lock (updatedSymbols)
+                {
+                    uList = new List<string>(updatedSymbols.Keys);
+                    updatedSymbols.Clear();
+                }
                 foreach (string us in uList)
                 {
                     OnSymbolInfoReceived(us);
@@ -760,10 +771,12 @@ namespace TelnenixAPIWrapper
             }
             catch (SocketException e)
             {
+                socketClient.Close();
                 Console.WriteLine("SocketException: {0}", e);
             }
             catch (Exception e)
             {
+                socketClient.Close();
                 Console.WriteLine("Exception: {0}", e);
             }
             finally
@@ -851,6 +864,11 @@ namespace TelnenixAPIWrapper
                 if (neoStream.CanRead && socketClient.Connected)
                 {
                     bytes = neoStream.EndRead(result);
+                    // Zero bytes means the feed closed its end, so it is handled as a network error.
+                    if (bytes == 0)
+                    {
+                        throw new System.IO.IOException("The socket monitor closed the connection.");
+                    }
                 }
             }
             catch (Exception e)

@@ -65,13 +65,15 @@ namespace Telnenix.Tests.TelnenixAPIWrapper
             Assert.Equal(new[] { true }, states);
             Assert.True(api.IsMDConnected);
 
-            api.Dispose();
             _feed.Dispose();
+            Wait.Until(() => states.Count == 2, "the closed feed to disconnect the client");
+            Assert.False(states[1]);
+            Assert.False(api.IsMDConnected);
             var offline = new TelnenixApiNet();
             _apis.Add(offline);
             offline.NeoClientConnectionStateChanged += states.Add;
             offline.ConnectNeoClient();
-            Assert.Equal(new[] { true, false }, states);
+            Assert.Equal(new[] { true, false, false }, states);
             Assert.False(offline.IsMDConnected);
         }
 
