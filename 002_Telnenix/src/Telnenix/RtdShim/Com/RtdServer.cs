@@ -408,10 +408,13 @@ namespace Telnenix.RtdShim.Com
         {
             var now = DateTime.UtcNow;
             EmitLatencySummaryIfDue(now);
+            // Copied to a local so a concurrent ServerTerminate clearing the field cannot cause a
+            // null call between the checks below.
+            var pipe = _pipe;
 
             // Watchdog: Excel may not call RefreshData after a notify, so once pending data has
             // waited at least 2 s a new notify is sent.
-            if (_pipe != null && _pipe.IsConnected && !_pendingUpdates.IsEmpty)
+            if (pipe != null && pipe.IsConnected && !_pendingUpdates.IsEmpty)
             {
                 if ((now - _lastRefreshDataUtc).TotalMilliseconds >= WatchdogStallThresholdMs
                     && (now - _lastWatchdogRearmUtc).TotalMilliseconds >= WatchdogMinRearmIntervalMs)
@@ -427,7 +430,7 @@ namespace Telnenix.RtdShim.Com
 
             // Shows "#CONNECTING…" only when no status is set, leaving an existing "#DISCONNECTED"
             // in place.
-            if (_pipe != null && !_pipe.IsConnected && string.IsNullOrEmpty(_forcedStatusValue))
+            if (pipe != null && !pipe.IsConnected && string.IsNullOrEmpty(_forcedStatusValue))
             {
                 _forcedStatusValue = "#CONNECTING…";
                 _disconnectSinceUtc ??= DateTime.UtcNow;
@@ -439,7 +442,7 @@ namespace Telnenix.RtdShim.Com
             if (_activeTopics.IsEmpty)
                 return;
 
-            if (_pipe == null || !_pipe.IsConnected)
+            if (pipe == null || !pipe.IsConnected)
             {
                 if (_disconnectSinceUtc == null) _disconnectSinceUtc = DateTime.UtcNow;
                 // E.g. disconnected at 10:00:00, so from 10:00:30 the status becomes

@@ -431,9 +431,9 @@ namespace Telnenix.RtdShim.Pipe
             // subscriptions added after enumeration starts but cannot throw.
             foreach (var entry in _subscriptions.Values)
             {
-                // H-2: replay is performed while reconnLock is held, so _writeLock is
-                // not strictly necessary here, but SendMessage will acquire it normally.
-                SendMessageDirect(PipeMessage.Subscribe(
+                // H-2: replay runs while reconnLock is held, but the heartbeat timer and
+                // Subscribe calls on other threads still write, so each send takes _writeLock.
+                SendMessage(PipeMessage.Subscribe(
                     NextSeq(), entry.TopicId, "QUOTE", entry.Symbol, entry.Field));
                 sentInBatch++;
                 if (sentInBatch >= ResubscribeBatchSize)
