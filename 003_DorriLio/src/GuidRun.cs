@@ -42,10 +42,11 @@ namespace DorriLio
                 {
                     // Any failure with one client is swallowed so the listener keeps serving the
                     // next one.
+                    TcpClient client = null;
                     try
                     {
 
-                        TcpClient client = listener.AcceptTcpClient();
+                        client = listener.AcceptTcpClient();
 
                         IPAddress clientAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address;
                         // Non-loopback peers are closed without being sent anything.
@@ -69,8 +70,11 @@ namespace DorriLio
                     }
                     catch (Exception)
                     {
+                        client?.Close();
                     }
                 }    
+                // Also releases the port when stop ran before the listener was started.
+                listener.Stop();
             }
             catch (Exception)
             {
