@@ -358,7 +358,7 @@ namespace Telnenix.RtdShim
             return @"Local\Telnenix.RtdShim.Rotation." + safe;
         }
 
-        // ── A-4: Startup version banner ────────────────
+        // ── Startup version banner ────────────────
         private static void LogStartupVersion()
         {
             try

@@ -66,7 +66,7 @@ namespace Telnenix.RtdShim.Com
         private DateTime               _lastRefreshDataUtc = DateTime.UtcNow;
         private DateTime               _lastWatchdogRearmUtc = DateTime.MinValue;
         /// <summary>
-        /// Unused by the code shown.
+        /// Unused.
         /// </summary>
         private const  string         DataTypeQuote                 = "QUOTE";
         private const  int            DisconnectNudgeIntervalMs     = 1000;
@@ -180,8 +180,6 @@ namespace Telnenix.RtdShim.Com
             string field;
             if (strings.Length >= 3)
             {
-                // The context part is read and discarded; it does not affect the subscription.
-                _ = strings.GetValue(0)?.ToString();
                 symbol = strings.GetValue(1)?.ToString() ?? string.Empty;
                 field  = strings.GetValue(2)?.ToString() ?? string.Empty;
             }

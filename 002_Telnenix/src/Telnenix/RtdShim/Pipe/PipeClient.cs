@@ -18,7 +18,7 @@ namespace Telnenix.RtdShim.Pipe
     /// </summary>
     internal class PipeClient : IDisposable
     {
-        // ?? Constants ?????????????????????????????????????????????????????????
+        // ── Constants ─────────────────────────────────────────────────────────
 
         private const string PipeName              = "telnenix-rtd";
         /// <summary>
@@ -43,7 +43,7 @@ namespace Telnenix.RtdShim.Pipe
         private const int    ResubscribeBatchSize  = 50;
         private const int    ResubscribeBatchPauseMs = 20;
 
-        // ?? Subscription registry ?????????????????????????????????????????????
+        // ── Subscription registry ─────────────────────────────────────────────
 
         /// <summary>
         /// Active subscription entry — kept so we can replay after reconnect.
@@ -62,7 +62,7 @@ namespace Telnenix.RtdShim.Pipe
             }
         }
 
-        // ?? State ????????????????????????????????????????????????????????????
+        // ── State ────────────────────────────────────────────────────────────
 
         private NamedPipeClientStream _pubPipe;
         private NamedPipeClientStream _cmdPipe;
@@ -73,8 +73,8 @@ namespace Telnenix.RtdShim.Pipe
         /// Owned by whichever ConnectWithRetry call wins TryEnter; other callers return
         /// immediately.
         /// </summary>
-        private readonly object       _reconnLock = new object();   // H-2: prevents concurrent reconnects
-        // H-1: ConcurrentDictionary for lock-free reads from ReplaySubscriptions
+        private readonly object       _reconnLock = new object();   // prevents concurrent reconnects
+        // ConcurrentDictionary for lock-free reads from ReplaySubscriptions
         private readonly ConcurrentDictionary<int, SubscriptionEntry>
                                        _subscriptions = new ConcurrentDictionary<int, SubscriptionEntry>();
         /// <summary>
@@ -94,14 +94,14 @@ namespace Telnenix.RtdShim.Pipe
         /// Set by the reader thread on INTERNAL_ERROR and cleared on successful connect, so the
         /// backoff is 5s, 10s, 20s, 40s, then capped at 60s across consecutive errors.
         /// </summary>
-        private int                   _internalErrorBackoffMs;     // back-off after INTERNAL_ERROR
+        private int                   _internalErrorBackoffMs;     // back-off after INTERNAL_ERROR
         private const int             InternalErrorBackoffInitialMs = 5000;
         private const int             InternalErrorBackoffMaxMs     = 60000;
 
         private Thread                _readerThread;
         private Timer                 _heartbeatTimer;
 
-        // ?? Properties ???????????????????????????????????????????????????????
+        // ── Properties ───────────────────────────────────────────────────────
 
         public bool IsConnected => _pubPipe != null && _pubPipe.IsConnected
                                 && _cmdPipe != null && _cmdPipe.IsConnected;
@@ -122,7 +122,7 @@ namespace Telnenix.RtdShim.Pipe
 
         /// <summary>
         /// Called once when the pipe transitions from connected to not.
-        /// Used by RtdServer to render "NOT-RUNNING" into the cells of every
+        /// Used by RtdServer to render "#DISCONNECTED" into the cells of every
         /// active topic, so Excel shows an obvious outage status instead of a
         /// stale price.  Re-armed on each successful connect so a later drop
         /// can fire the callback again.
@@ -136,7 +136,7 @@ namespace Telnenix.RtdShim.Pipe
         /// </summary>
         public Action OnReconnectFailed { get; set; }
 
-        // ?? Lifecycle ?????????????????????????????????????????????????????????
+        // ── Lifecycle ─────────────────────────────────────────────────────────
 
         /// <summary>
         /// Start the reader thread and begin retry loop.
@@ -164,7 +164,7 @@ namespace Telnenix.RtdShim.Pipe
             CloseConnection();
         }
 
-        // ?? Subscribe / Unsubscribe ???????????????????????????????????????????
+        // ── Subscribe / Unsubscribe ───────────────────────────────────────────
 
         public void Subscribe(int topicId, string symbol, string field)
         {
@@ -190,7 +190,7 @@ namespace Telnenix.RtdShim.Pipe
             SendMessage(PipeMessage.UnsubscribeAll(NextSeq()));
         }
 
-        // ?? Connection management ?????????????????????????????????????????????
+        // ── Connection management ─────────────────────────────────────────────
 
         /// <summary>
         /// Loop: attempt ConnectServer + Connect, sleep and retry on failure.
@@ -198,7 +198,7 @@ namespace Telnenix.RtdShim.Pipe
         /// </summary>
         private void ConnectWithRetry(bool isInitial)
         {
-            // H-2: reconnLock prevents concurrent reconnect attempts competing on
+            // reconnLock prevents concurrent reconnect attempts competing on
             // _pubPipe / _cmdPipe fields. If another reconnect is already in flight,
             // silently discard this one — the in-flight one will re-subscribe everything.
             if (!Monitor.TryEnter(_reconnLock))
@@ -233,7 +233,7 @@ namespace Telnenix.RtdShim.Pipe
                     // closed on the next attempt.
                     _cmdPipe.Connect(2000);
 
-                    // H-3: Reset backoff before creating the reader/writer.
+                    // Reset backoff before creating the reader/writer.
                     _internalErrorBackoffMs = 0;
 
                     _reader = new BinaryReader(_pubPipe, System.Text.Encoding.UTF8, leaveOpen: true);
@@ -258,7 +258,7 @@ namespace Telnenix.RtdShim.Pipe
                     // ones are still being sent.
                     _readerThread.Start();
 
-                    // H-1: ConcurrentDictionary enumeration tolerates concurrent
+                    // ConcurrentDictionary enumeration tolerates concurrent
                     // Subscribe/Unsubscribe calls from other threads.
                     if (_subscriptions.Count > 0)
                     {
@@ -325,7 +325,7 @@ namespace Telnenix.RtdShim.Pipe
             _cmdPipe = null;
         }
 
-        // ?? Reader thread ?????????????????????????????????????????????????????
+        // ── Reader thread ─────────────────────────────────────────────────────
 
         private void ReaderLoop()
         {
@@ -427,11 +427,11 @@ namespace Telnenix.RtdShim.Pipe
         private void ReplaySubscriptions()
         {
             int sentInBatch = 0;
-            // H-1: ConcurrentDictionary enumeration — no lock needed; may miss
+            // ConcurrentDictionary enumeration — no lock needed; may miss
             // subscriptions added after enumeration starts but cannot throw.
             foreach (var entry in _subscriptions.Values)
             {
-                // H-2: replay runs while reconnLock is held, but the heartbeat timer and
+                // Replay runs while reconnLock is held, but the heartbeat timer and
                 // Subscribe calls on other threads still write, so each send takes _writeLock.
                 SendMessage(PipeMessage.Subscribe(
                     NextSeq(), entry.TopicId, "QUOTE", entry.Symbol, entry.Field));
@@ -479,7 +479,7 @@ namespace Telnenix.RtdShim.Pipe
                     string code    = msg.GetCode();
                     string message = msg.GetMessage();
                     Log("Server ERROR [" + code + "]: " + message, LogLevel.Warn);
-                    // INTERNAL_ERROR means the server runtime itself is broken.
+                    // INTERNAL_ERROR means the server runtime itself is broken.
                     // Apply exponential backoff before the next reconnect to avoid
                     // hammering a failing runtime. Reader loop finally-block reads
                     // _internalErrorBackoffMs and sleeps before scheduling reconnect.
@@ -521,7 +521,7 @@ namespace Telnenix.RtdShim.Pipe
             }
         }
 
-        // ?? Wire I/O ??????????????????????????????????????????????????????????
+        // ── Wire I/O ──────────────────────────────────────────────────────────
 
         /// <summary>
         /// Read one framed message: 4-byte big-endian length + UTF-8 JSON.
@@ -603,7 +603,7 @@ namespace Telnenix.RtdShim.Pipe
             }
         }
 
-        // ?? Heartbeat ?????????????????????????????????????????????????????????
+        // ── Heartbeat ─────────────────────────────────────────────────────────
 
         private void StartHeartbeatTimer()
         {
@@ -626,7 +626,7 @@ namespace Telnenix.RtdShim.Pipe
             }, null, HeartbeatIntervalMs, HeartbeatIntervalMs);
         }
 
-        // ?? Helpers ???????????????????????????????????????????????????????????
+        // ── Helpers ───────────────────────────────────────────────────────────
 
         private int NextSeq()
         {
@@ -638,7 +638,7 @@ namespace Telnenix.RtdShim.Pipe
             RtdLog.Write("PipeClient", message, level);
         }
 
-        // ?? IDisposable ???????????????????????????????????????????????????????
+        // ── IDisposable ───────────────────────────────────────────────────────
 
         public void Dispose()
         {

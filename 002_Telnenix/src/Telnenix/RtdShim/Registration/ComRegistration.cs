@@ -24,7 +24,7 @@ namespace Telnenix.RtdShim.Registration
         /// </summary>
         private const string RtdCategoryGuid = "{62C8FE65-4EBB-45e7-B440-6E39B2CDBF29}";
 
-        // ?? Registration ???????????????????????????????????????????????????
+        // ── Registration ───────────────────────────────────────────────────
 
         public static void RegisterServer()
         {
@@ -68,12 +68,12 @@ namespace Telnenix.RtdShim.Registration
                     // marshalling.
                     inprocServerKey.SetValue("ThreadingModel", "Both");
 
-                    var fileVersion = asm.GetName().Version?.ToString();
-                    if (!string.IsNullOrEmpty(fileVersion))
+                    var assemblyVersion = asm.GetName().Version?.ToString();
+                    if (!string.IsNullOrEmpty(assemblyVersion))
                     {
                         // A per-version subkey repeats the load data keyed by the assembly
                         // version, so the runtime can find it by version.
-                        using (var versionKey = inprocServerKey.CreateSubKey(fileVersion))
+                        using (var versionKey = inprocServerKey.CreateSubKey(assemblyVersion))
                         {
                             versionKey.SetValue("Assembly", assemblyName);
                             versionKey.SetValue("Class", typeName);
@@ -113,7 +113,7 @@ namespace Telnenix.RtdShim.Registration
             Log("Registration complete.");
         }
 
-        // ?? Unregistration ?????????????????????????????????????????????????
+        // ── Unregistration ─────────────────────────────────────────────────
 
         public static void UnregisterServer()
         {
@@ -136,7 +136,7 @@ namespace Telnenix.RtdShim.Registration
             Log("Unregistration complete.");
         }
 
-        // ?? regasm hooks ???????????????????????????????????????????????????
+        // ── regasm hooks ───────────────────────────────────────────────────
 
         /// <summary>
         /// Called by regasm.exe /codebase with the assembly's public types.
@@ -159,7 +159,7 @@ namespace Telnenix.RtdShim.Registration
                 UnregisterServer();
         }
 
-        // ?? Helpers ????????????????????????????????????????????????????????
+        // ── Helpers ────────────────────────────────────────────────────────
 
         private static readonly string[] LegacyProgIds =
         {
