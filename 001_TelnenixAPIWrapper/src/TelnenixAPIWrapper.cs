@@ -170,8 +170,8 @@ namespace TelnenixAPIWrapper
                 factory.loginMarketData(mdAuthInfo);
 
                 // Register to monitor for a kickoff message
-                UserDataImpl iKVM = factory.getUserData() as UserDataImpl;
-                DataServerConnection dataServerConnection = iKVM.getCurrentServerConnection();
+                UserDataImpl userData = factory.getUserData() as UserDataImpl;
+                DataServerConnection dataServerConnection = userData.getCurrentServerConnection();
                 // The kickoff listener is attached to the current server connection, so the same
                 // connection must be looked up again when it is removed after a kickoff.
                 dataServerConnection.addKickOffListener(symbolListener);
@@ -437,7 +437,7 @@ namespace TelnenixAPIWrapper
         /// Error events carry a null record and are ignored, so no cache entry is created for a
         /// failed symbol.
         /// </summary>
-        private void symbolListener_SymbolInfoReceived(object sender, global::TelnenixAPIWrapper.SymbolListenerEventArgs e)
+        private void symbolListener_SymbolInfoReceived(object sender, SymbolListenerEventArgs e)
         {
             if (e.SymbolRecord != null)
             {
@@ -529,8 +529,8 @@ namespace TelnenixAPIWrapper
                 symbolListener.KickOffReceived -= new EventHandler(symbolListener_KickOffReceived);
                 subscribedSymbols.Clear();
 
-                UserDataImpl iKVM = factory.getUserData() as UserDataImpl;
-                DataServerConnection dataServerConnection = iKVM.getCurrentServerConnection();
+                UserDataImpl userData = factory.getUserData() as UserDataImpl;
+                DataServerConnection dataServerConnection = userData.getCurrentServerConnection();
                 dataServerConnection.removeKickOffListener(symbolListener);
             }
             catch { }
@@ -741,7 +741,7 @@ namespace TelnenixAPIWrapper
             var host = Dns.GetHostEntry(Dns.GetHostName());
             // Only the first IPv4 address of this machine is used; if it has none the address
             // stays null and Connect fails inside its try block.
-            ipAddress = host.AddressList.Where(@add => @add.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault();
+            ipAddress = host.AddressList.Where(address => address.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault();
         }
 
         #region Connection Methods ***
